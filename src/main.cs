@@ -11,6 +11,7 @@ public class main : MonoBehaviour
     private int thiscaisseis=1;    //which caisse are we: set from 0 to 2 !
     private int webphase=1;
     // web state machine: 0 timestamp, 1 wait 10 seconds, 2..6 check stamp and load shows, 105..106 load image
+    public string queryurl="https://schedule.example/shows/query.php"; // the schedule service
     private string[] roomname={"STUDIO B","STUDIO Z","STUDIO O"};
     public Text debug;
     public TMP_Text hour;
@@ -47,7 +48,7 @@ public class main : MonoBehaviour
         public int shownum;  // which show in the shows list
         public int dhnum;     // which dhlist in this show
     };
-    List<oneshow> shows;
+    List<oneshow> shows=new(); // none until a schedule is parsed
     public GameObject template1;
     public GameObject template2;
     public GameObject templated;
@@ -95,6 +96,7 @@ public class main : MonoBehaviour
         stamp=PlayerPrefs.GetInt("stamp",0); // load the stamp
         datas=PlayerPrefs.GetString("datas",""); // load the data
         thiscaisseis=PlayerPrefs.GetInt("thiscaisseis",1);
+        CURTIME=DateTime.Now; // parse() fills the display: it needs the time
         if(datas.Length>0)
         {
             parse();
@@ -225,7 +227,7 @@ public class main : MonoBehaviour
                         showvisual.enabled=false;
                         expectedimageid=shows[sr].id;       // start load image
                         expectedimagepos=sr;                // load it here
-                        StartCoroutine(GetBinRequest ("https://schedule.example/shows/query.php?r=9$select%20picture1%20from%20prshows%20where%20id="+shows[sr].id+"$1"));
+                        StartCoroutine(GetBinRequest (queryurl+"?r=9$select%20picture1%20from%20prshows%20where%20id="+shows[sr].id+"$1"));
                         Debug.Log("Loading image #"+expectedimageid);
                         webresult=0;
                         webphase=105;
@@ -549,7 +551,7 @@ public class main : MonoBehaviour
                 break;
             case 2:
                 webresult=0;
-                StartCoroutine(GetRequest ("https://schedule.example/shows/query.php?r=9$select%20value%20from%20prstamp$1"));
+                StartCoroutine(GetRequest (queryurl+"?r=9$select%20value%20from%20prstamp$1"));
                 webphase=3;
                 break;
             case 3:
@@ -572,7 +574,7 @@ public class main : MonoBehaviour
                 else
                 {
                     webresult=0;
-                    StartCoroutine(GetRequest ("https://schedule.example/shows/query.php?r=9$select%20id,name,room,firstdateandhour,repeatnumber,excludedates,ltext,stext,resa,beforeshowstartopened,aftershowstartopened%20from%20prshows$1"));
+                    StartCoroutine(GetRequest (queryurl+"?r=9$select%20id,name,room,firstdateandhour,repeatnumber,excludedates,ltext,stext,resa,beforeshowstartopened,aftershowstartopened%20from%20prshows$1"));
                     webphase=5;
                 }
                 break;
