@@ -19,7 +19,7 @@ public class player
     {
         PlayerPrefs.Load();
         foreach (var f in typeof(main).GetFields()) // the scene's objects, one a public field
-            if (f.FieldType.Assembly == typeof(GameObject).Assembly) f.SetValue(scene, Activator.CreateInstance(f.FieldType, true));
+            if (f.FieldType.Assembly == typeof(GameObject).Assembly) f.SetValue(scene, Activator.CreateInstance(f.FieldType));
         scene.queryurl = queryurl ?? scene.queryurl;
         call("Start");
     }
