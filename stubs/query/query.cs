@@ -49,16 +49,14 @@ public class query : IDisposable
 
     void serve()
     {
-        try
-        {
-            while (true)
+        while (listener.IsListening)
+            try
             {
                 var context = listener.GetContext();
                 context.Response.OutputStream.Write(answer(context.Request.QueryString["r"]));
                 context.Response.Close();
             }
-        }
-        catch (Exception) { } // stopped
+            catch (Exception) { } // a client gone before its answer, or the service stopped
     }
 
     public void Dispose()
