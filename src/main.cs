@@ -120,7 +120,7 @@ public class main : MonoBehaviour
                         if(shows[n].dhlist[km].Day==today.Day)
                         {
                             DateTime lastch=today-new TimeSpan(0,shows[n].aftershowclose,0);
-                            if(shows[n].dhlist[km].Hour>lastch.Hour || (shows[n].dhlist[km].Hour==lastch.Hour && (shows[n].dhlist[km].Minute>lastch.Minute || (shows[n].dhlist[km].Minute==lastch.Minute && shows[n].dhlist[km].Second>lastch.Second))))
+                            if(shows[n].dhlist[km]>lastch) // the whole date: just after midnight, lastch is yesterday
                             {
                                 showtime enew;
                                 enew.shownum=n;
@@ -207,6 +207,7 @@ public class main : MonoBehaviour
                 {
                     if(shows[sr].img!=null)    // perhaps not loaded yet
                     {
+                        Destroy(showvisual.texture); // free the last picture
                         showvisual.texture=new Texture2D(2, 2);
                         if(((Texture2D)showvisual.texture).LoadImage(shows[sr].img))
                         {
@@ -606,7 +607,7 @@ public class main : MonoBehaviour
                 parse();
                 break;
             case 105:           // get image
-                if(webresult==1)
+                if(webresult==1 && webbindata!=null) // not a late stamp answer: the picture itself
                 {
                     webphase=106;
                 }
@@ -619,6 +620,7 @@ public class main : MonoBehaviour
                 break;
             case 106:
                 Debug.Log("Image #"+expectedimageid+" loaded");
+                Destroy(showvisual.texture); // free the last picture
                 showvisual.texture=new Texture2D(2, 2);
                 if(webbindata!=null && ((Texture2D)showvisual.texture).LoadImage(webbindata))
                 {
@@ -629,6 +631,7 @@ public class main : MonoBehaviour
                 else
                 {
                     imageid=expectedimageid;
+                    Destroy(showvisual.texture);
                     showvisual.texture=null;
                 }
                 webbindata=null;

@@ -217,6 +217,8 @@ public class service
         Assert.Contains("showvisual: on 4x2", display.press(p, KeyCode.PageUp));
         q.answer("$update prshows set picture1=X'00' where id=1$");
         Assert.Contains("showvisual: on 4x2", display.press(p, KeyCode.PageUp)); // fetched once
+        var shown = p.scene.showvisual.texture;
         Assert.Contains("showvisual: off", display.press(p, KeyCode.LeftArrow)); // no image
+        Assert.False(shown); // the last picture is freed
     }
 }

@@ -11,7 +11,14 @@ using System.Threading.Tasks;
 
 namespace UnityEngine
 {
-    public class MonoBehaviour
+    public class Object
+    {
+        bool destroyed;
+        public static void Destroy(Object obj) { if (obj is not null) obj.destroyed = true; }
+        public static implicit operator bool(Object exists) => exists is { destroyed: false };
+    }
+
+    public class MonoBehaviour : Object
     {
         readonly List<IEnumerator> coroutines = new();
 
@@ -71,7 +78,7 @@ namespace UnityEngine
         public Vector2 offsetMin, offsetMax;
     }
 
-    public class Texture2D
+    public class Texture2D : Object
     {
         public int width, height;
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
