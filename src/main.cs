@@ -338,11 +338,11 @@ public class main : MonoBehaviour
     
     IEnumerator GetRequest(string uri)     // probably in another thread ?
     {      
-        using (UnityEngine.Networking.UnityWebRequest webRequest = UnityEngine.Networking.UnityWebRequest.Get(uri))
+        using (UnityWebRequest webRequest = UnityWebRequest.Get(uri))
         {
             // Request and wait for the desired page.
             yield return webRequest.SendWebRequest();
-            if(webRequest.result==UnityEngine.Networking.UnityWebRequest.Result.Success)
+            if(webRequest.result==UnityWebRequest.Result.Success)
             {
                 webdata = webRequest.downloadHandler.text;
 
@@ -367,11 +367,11 @@ public class main : MonoBehaviour
     
    IEnumerator GetBinRequest(string uri)     // probably in another thread ?
     {      
-        using (UnityEngine.Networking.UnityWebRequest webRequest = UnityEngine.Networking.UnityWebRequest.Get(uri))
+        using (UnityWebRequest webRequest = UnityWebRequest.Get(uri))
         {
             // Request and wait for the desired page.
             yield return webRequest.SendWebRequest();
-            if(webRequest.result==UnityEngine.Networking.UnityWebRequest.Result.Success)
+            if(webRequest.result==UnityWebRequest.Result.Success)
             {
                 webbindata = webRequest.downloadHandler.data;
 
