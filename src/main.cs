@@ -34,7 +34,7 @@ public class main : MonoBehaviour
         public int room;    // room number (0..2)
         public DateTime firstdh; // the first date
         public uint repeat;   // how many dates in total
-        public List<DateTime> exlud=new();   // vectors of excluded dates
+        public List<DateTime> excluded=new();   // vectors of excluded dates
         public List<DateTime> dhlist=new(); // the expanded list
         public byte[] img; // the show image
         public string ltext;  // long text
@@ -290,7 +290,7 @@ public class main : MonoBehaviour
                     DateTime xd;
                     if(DateTime.TryParse(sx,out xd))
                     {
-                        eshow.exlud.Add(xd); // if OK it will be added
+                        eshow.excluded.Add(xd); // if OK it will be added
                     }
                 }
                 eshow.ltext=s2[6];
@@ -310,13 +310,13 @@ public class main : MonoBehaviour
                 for(int km=0;km<eshow.repeat;km++)  // repeat the #repeat number of days starting at firstds
                 {
                     int f=0;
-                    for(;f<eshow.exlud.Count;f++)   // look for equality with exclusion dates
+                    for(;f<eshow.excluded.Count;f++)   // look for equality with exclusion dates
                     {
-                        if(eshow.exlud[f].Year==ddh.Year)
+                        if(eshow.excluded[f].Year==ddh.Year)
                         {
-                            if(eshow.exlud[f].Month==ddh.Month)
+                            if(eshow.excluded[f].Month==ddh.Month)
                             {
-                                if(eshow.exlud[f].Day==ddh.Day)
+                                if(eshow.excluded[f].Day==ddh.Day)
                                 {
                                     // it will fail and move to next
                                     break;
@@ -324,7 +324,7 @@ public class main : MonoBehaviour
                             }
                         }
                     }
-                    if(f==(eshow.exlud.Count)) // we went up to the end : there is really no match
+                    if(f==(eshow.excluded.Count)) // we went up to the end : there is really no match
                     {
                         eshow.dhlist.Add(ddh); // Add the datetime (unless it's excluded)
                     }
